@@ -7,7 +7,7 @@ namespace talbera;
 /// <summary>Cliente REST del servidor.</summary>
 public static class Api
 {
-    public const string Base = "https://zalvitro.com/api";
+    public static readonly string Base = Environment.GetEnvironmentVariable("TALBERA_API") ?? "https://zalvitro.com/api";
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
     public static string? Token;
     public static string? Nombre;
